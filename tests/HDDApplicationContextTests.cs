@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -90,14 +91,24 @@ namespace HddActivity.Tests
             typeof(HDDApplicationContext).GetMethod("ToggleLight", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(context, new object[] { turnOn });
         }
 
+        private static NotifyIcon trayIcon(HDDApplicationContext context)
+        {
+            return field<NotifyIcon>(context, "hddTrayIcon");
+        }
+
+        private static IEnumerable<MenuItem> menuItems(HDDApplicationContext context)
+        {
+            return trayIcon(context).ContextMenu.MenuItems.Cast<MenuItem>();
+        }
+
         private static MenuItem item(HDDApplicationContext context, string text)
         {
-            return field<NotifyIcon>(context, "hddTrayIcon").ContextMenu.MenuItems.Cast<MenuItem>().Single(mi => mi.Text == text);
+            return menuItems(context).Single(mi => mi.Text == text);
         }
 
         private static string[] checkedLights(HDDApplicationContext context)
         {
-            return field<NotifyIcon>(context, "hddTrayIcon").ContextMenu.MenuItems.Cast<MenuItem>().Where(mi => mi.Checked).Select(mi => mi.Text).ToArray();
+            return menuItems(context).Where(mi => mi.Checked).Select(mi => mi.Text).ToArray();
         }
 
         private static object storedLEDs()
@@ -115,11 +126,11 @@ namespace HddActivity.Tests
         {
             run(1, context =>
             {
-                NotifyIcon icon = field<NotifyIcon>(context, "hddTrayIcon");
+                NotifyIcon icon = trayIcon(context);
                 Assert.True(icon.Visible);
                 Assert.Same(field<Icon>(context, "idleIcon"), icon.Icon);
                 Assert.Equal(new[] { rm.GetString("About"), "-", "NumLock", "CapsLock", "ScrollLock", "-", rm.GetString("Exit") },
-                    icon.ContextMenu.MenuItems.Cast<MenuItem>().Select(mi => mi.Text));
+                    menuItems(context).Select(mi => mi.Text));
                 Assert.Equal(rm.GetString("ShowHDAccess") + "\n Num", icon.Text);
             });
         }
@@ -132,7 +143,7 @@ namespace HddActivity.Tests
                 item(context, "CapsLock").PerformClick();
                 Assert.True(item(context, "CapsLock").Checked);
                 Assert.Equal(2, storedLEDs());
-                Assert.Equal(rm.GetString("ShowHDAccess") + "\n Caps", field<NotifyIcon>(context, "hddTrayIcon").Text);
+                Assert.Equal(rm.GetString("ShowHDAccess") + "\n Caps", trayIcon(context).Text);
             });
             run(5, context => Assert.Equal(new[] { "NumLock", "ScrollLock" }, checkedLights(context)));
         }
@@ -178,7 +189,7 @@ namespace HddActivity.Tests
             HDDApplicationContext context = run(1, c => toggleLight(c, true));
             Assert.True(field<Thread>(context, "hddActivityThread").Join(1000));
             Assert.False(lightOn(numLock));
-            Assert.False(field<NotifyIcon>(context, "hddTrayIcon").Visible);
+            Assert.False(trayIcon(context).Visible);
         }
 
         [Theory]
@@ -201,7 +212,7 @@ namespace HddActivity.Tests
                 item(context, "CapsLock").PerformClick();
                 Assert.False(lightOn(capsLock));
                 Assert.Equal(0, storedLEDs());
-                Assert.Equal(rm.GetString("TrayInfo"), field<NotifyIcon>(context, "hddTrayIcon").Text);
+                Assert.Equal(rm.GetString("TrayInfo"), trayIcon(context).Text);
             });
         }
 
