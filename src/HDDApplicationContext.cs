@@ -257,9 +257,13 @@ namespace HddActivity
             MenuItem ledItem = (MenuItem)sender;
 
             // Lights are switched off before the check mark changes, so a light being unchecked is
-            // not left on, since unchecked items are skipped here.
-            ToggleLight(false);
-            ledItem.Checked = !ledItem.Checked;
+            // not left on, since unchecked items are skipped here. The lock is the one ToggleLight
+            // takes, so the polling thread can't turn the light on in between.
+            lock (this)
+            {
+                ToggleLight(false);
+                ledItem.Checked = !ledItem.Checked;
+            }
 
             RegistrySave();
         }
@@ -269,33 +273,38 @@ namespace HddActivity
             byte virtualkeycode = 0;
             bool currentState;
             // Lights are found by the menu item text, so the "NumLock", "CapsLock" and
-            // "ScrollLock" labels must stay exactly as created in the menu setup.
-            foreach (MenuItem mi in hddTrayIcon.ContextMenu.MenuItems)
+            // "ScrollLock" labels must stay exactly as created in the menu setup. The polling
+            // thread and the menu both come here: the lock keeps one from pressing a key between
+            // the other's read of its state and its own press.
+            lock (this)
             {
-                virtualkeycode = 0;
-                if (mi.Text == "NumLock" && mi.Checked)
-                    virtualkeycode = 0x90;
-                if (mi.Text == "CapsLock" && mi.Checked)
-                    virtualkeycode = 0x14;
-                if (mi.Text == "ScrollLock" && mi.Checked)
-                    virtualkeycode = 0x91;
-                if (virtualkeycode > 0)
+                foreach (MenuItem mi in hddTrayIcon.ContextMenu.MenuItems)
                 {
-                    // GetKeyState sets the low bit when the lock is toggled on and goes negative
-                    // while the key is held, so a positive value counts as on.
-                    if (GetKeyState(virtualkeycode) > 0)
-                        currentState = true;
-                    else
-                        currentState = false;
-
-                    // Only keys whose state differs from the target are pressed, so calling this
-                    // repeatedly with the same value sends nothing extra.
-                    if (currentState != turnOn)
+                    virtualkeycode = 0;
+                    if (mi.Text == "NumLock" && mi.Checked)
+                        virtualkeycode = 0x90;
+                    if (mi.Text == "CapsLock" && mi.Checked)
+                        virtualkeycode = 0x14;
+                    if (mi.Text == "ScrollLock" && mi.Checked)
+                        virtualkeycode = 0x91;
+                    if (virtualkeycode > 0)
                     {
-                        // Press then release the key (flag 1 is the extended-key bit, 3 adds
-                        // key-up), which flips the lock state and its light.
-                        keybd_event(virtualkeycode, 0, 1, 0);
-                        keybd_event(virtualkeycode, 0, 3, 0);
+                        // GetKeyState sets the low bit when the lock is toggled on and goes negative
+                        // while the key is held, so a positive value counts as on.
+                        if (GetKeyState(virtualkeycode) > 0)
+                            currentState = true;
+                        else
+                            currentState = false;
+
+                        // Only keys whose state differs from the target are pressed, so calling this
+                        // repeatedly with the same value sends nothing extra.
+                        if (currentState != turnOn)
+                        {
+                            // Press then release the key (flag 1 is the extended-key bit, 3 adds
+                            // key-up), which flips the lock state and its light.
+                            keybd_event(virtualkeycode, 0, 1, 0);
+                            keybd_event(virtualkeycode, 0, 3, 0);
+                        }
                     }
                 }
             }
@@ -309,7 +318,8 @@ namespace HddActivity
             {
                 while (true)
                 {
-                    foreach (ManagementObject o in mgmt.GetInstances())
+                    ManagementObjectCollection instances = mgmt.GetInstances();
+                    foreach (ManagementObject o in instances)
                     {
                         // Only the combined "_Total" instance is used, so activity on any disk
                         // counts.
@@ -332,7 +342,11 @@ namespace HddActivity
                             }
 
                         }
+                        o.Dispose();
                     }
+                    // Each pass gets a new collection and objects, whose WMI handles are released
+                    // here.
+                    instances.Dispose();
                     // The poll period is about 100 ms plus the time the query takes, plus 50 ms
                     // when busy.
                     Thread.Sleep(100);

@@ -20,10 +20,11 @@ namespace System.Management
             className = path;
         }
 
-        public IEnumerable<ManagementObject> GetInstances()
+        public ManagementObjectCollection GetInstances()
         {
+            ManagementObjectCollection instances = new ManagementObjectCollection();
             if (className != "Win32_PerfFormattedData_PerfDisk_PhysicalDisk")
-                yield break;
+                return instances;
 
             // Bytes read plus written per second on the whole disks since the previous call; the
             // first call has nothing to compare with and gives 0.
@@ -37,7 +38,8 @@ namespace System.Management
             ManagementObject total = new ManagementObject();
             total.properties["Name"] = "_Total";
             total.properties["DiskBytesPersec"] = bytesPerSec;
-            yield return total;
+            instances.objects.Add(total);
+            return instances;
         }
 
         private static ulong readSectors()
@@ -59,7 +61,22 @@ namespace System.Management
         }
     }
 
-    public class ManagementObject
+    // The stand-in's instances hold no handles, so there is nothing for Dispose to release.
+    public class ManagementObjectCollection : IDisposable
+    {
+        internal readonly List<ManagementObject> objects = new List<ManagementObject>();
+
+        public IEnumerator<ManagementObject> GetEnumerator()
+        {
+            return objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObject : IDisposable
     {
         // WMI matches property names without regard to case.
         internal readonly Dictionary<string, object> properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -67,6 +84,10 @@ namespace System.Management
         public object this[string propertyName]
         {
             get { return properties[propertyName]; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
