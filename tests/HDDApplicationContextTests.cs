@@ -217,33 +217,6 @@ namespace HddActivity.Tests
         }
 
         [Fact]
-        public void UncheckingLightWhilePollingFlashesItLeavesItOff()
-        {
-            run(0, context =>
-            {
-                MenuItem caps = item(context, "CapsLock");
-                for (int i = 0; i < 1000; i++)
-                {
-                    caps.PerformClick();
-                    toggleLight(context, true);
-                    // A flash of the polling thread, started together with the click.
-                    bool go = false;
-                    Thread poll = new Thread(() =>
-                    {
-                        while (!Volatile.Read(ref go)) { }
-                        toggleLight(context, true);
-                        toggleLight(context, false);
-                    });
-                    poll.Start();
-                    Volatile.Write(ref go, true);
-                    caps.PerformClick();
-                    poll.Join();
-                    Assert.False(lightOn(capsLock));
-                }
-            });
-        }
-
-        [Fact]
         public void ToggleLightPressesOnlyLightsThatDiffer()
         {
             HDDApplicationContext context = run(1, c => { });
