@@ -327,7 +327,7 @@ namespace HddActivity
                         {
                             // Any nonzero throughput counts as busy. The busy icon and lights show
                             // for 50 ms, then go back to idle.
-                            if (Convert.ToUInt64(o["DIskBytesPersec"]) > 0)
+                            if (Convert.ToUInt64(o["DiskBytesPersec"]) > 0)
                             {
                                 hddTrayIcon.Icon = busyIcon;
                                 ToggleLight(true);
