@@ -282,11 +282,11 @@ namespace HddActivity
                 {
                     virtualkeycode = 0;
                     if (mi.Text == "NumLock" && mi.Checked)
-                        virtualkeycode = 0x90;
+                        virtualkeycode = (byte)Keys.NumLock;
                     if (mi.Text == "CapsLock" && mi.Checked)
-                        virtualkeycode = 0x14;
+                        virtualkeycode = (byte)Keys.CapsLock;
                     if (mi.Text == "ScrollLock" && mi.Checked)
-                        virtualkeycode = 0x91;
+                        virtualkeycode = (byte)Keys.Scroll;
                     if (virtualkeycode > 0)
                     {
                         // GetKeyState sets the low bit when the lock is toggled on and goes negative
